@@ -56,19 +56,14 @@ namespace norteRo.Utilitaire.Tests
         /// </summary>
         public static void Inserer(string chaine, string table, params object[][] lignes)
         {
-            using var connexion = new NpgsqlConnection(chaine);
-            connexion.Open();
             foreach (var ligne in lignes)
             {
-                var places = string.Join(", ", ligne.Select((_, i) => "$" + (i + 1)));
-                using var commande = new NpgsqlCommand($"INSERT INTO {table} VALUES ({places})", connexion);
-                commande.Parameters.AddRange(ligne.Select(valeur => new NpgsqlParameter { Value = valeur }).ToArray());
-                commande.ExecuteNonQuery();
+                Lire(chaine, $"INSERT INTO {table} VALUES ({string.Join(", ", ligne.Select((_, i) => "$" + (i + 1)))})", ligne);
             }
         }
 
         /// <summary>
-        /// Reads the rows that the query gives, each as its values joined by '|'.
+        /// Runs the statement with the values as parameters; returns its rows, each as its values joined by '|'.
         /// </summary>
         public static string[] Lire(string chaine, string sql, params object[] valeurs)
         {
