@@ -11,7 +11,7 @@ namespace norteRo.Utilitaire.Tests
     public static class BaseShowroom
     {
         /// <summary>
-        /// Creates a database, loads the tables and, when asked, the showroom; returns its connection string.
+        /// Creates a database and, when asked, loads the tables and the showroom into it; returns its connection string.
         /// </summary>
         public static string Creer(bool avecDonnees)
         {
